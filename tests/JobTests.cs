@@ -19,14 +19,22 @@ public class JobTests
         return dir;
     }
 
-    private static string Run(string configDir, params string[] items)
+    // The game's localization files, the same for every run.
+    private static readonly string Loc = Localizations();
+
+    private static string Localizations()
     {
         string loc = Directory.CreateDirectory(Path.Combine(Root, "loc")).FullName;
         File.WriteAllText(Path.Combine(loc, "a.csv"),
             "KEY,English,Russian,German\nitem_coal,Coal,Уголь,Kohle\nitem_wood,Wood,Дерево,Holz\nitem_resin,Resin,Смола,\n");
         File.WriteAllText(Path.Combine(loc, "b.csv"), "KEY,English\nitem_flint,Flint\n");
+        return loc;
+    }
+
+    private static string Run(string configDir, params string[] items)
+    {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-        foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "example.dll"), configDir, loc }.Concat(items))
+        foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "example.dll"), configDir, Loc }.Concat(items))
             start.ArgumentList.Add(arg);
         using var process = Process.Start(start);
         string output = process.StandardOutput.ReadToEnd();

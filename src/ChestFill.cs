@@ -3,7 +3,6 @@ using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Type = System.Type;
 
 namespace LocalizedContainerSigns
 {

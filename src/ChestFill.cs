@@ -44,19 +44,19 @@ namespace LocalizedContainerSigns
 
             // Exactly one nested instance method must match: its name contains EvaluateMatch, it
             // returns string and it takes a single Match. None or several leave it unpatched.
-            var method = processor == null ? null : processor.GetNestedTypes(BindingFlags.Public | BindingFlags.NonPublic)
+            var candidates = processor == null ? null : processor.GetNestedTypes(BindingFlags.Public | BindingFlags.NonPublic)
                 .SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly))
                 .Where(m => m.Name.Contains("EvaluateMatch") && m.ReturnType == typeof(string))
                 .Where(m => { var pp = m.GetParameters(); return pp.Length == 1 && pp[0].ParameterType == typeof(System.Text.RegularExpressions.Match); })
                 .ToList();
 
-            if (method == null || method.Count != 1)
+            if (candidates == null || candidates.Count != 1)
             {
                 Plugin.Log.LogWarning("ServersideQoL.ContainerSigns изменился (нет EvaluateMatch); заполненность сундуков не показывается.");
                 return;
             }
 
-            _stateField = AccessTools.Field(method[0].DeclaringType, "containerState");
+            _stateField = AccessTools.Field(candidates[0].DeclaringType, "containerState");
             _getInventory = _stateField == null ? null : AccessTools.Method(_stateField.FieldType, "GetInventory");
             _inventoryProperty = _getInventory == null ? null : AccessTools.Property(_getInventory.ReturnType, "Inventory");
             // Every step of containerState.GetInventory().Inventory must resolve, ending in the
@@ -67,9 +67,9 @@ namespace LocalizedContainerSigns
                 return;
             }
 
-            harmony.Patch(method[0], postfix: new HarmonyMethod(typeof(ChestFill), nameof(EvaluateMatchPostfix)));
+            harmony.Patch(candidates[0], postfix: new HarmonyMethod(typeof(ChestFill), nameof(EvaluateMatchPostfix)));
             Plugin.Log.LogInfo("Заполненность сундуков на табличках: формат «" + _format.Value +
-                "», патч " + method[0].DeclaringType?.Name + "." + method[0].Name + ".");
+                "», патч " + candidates[0].DeclaringType?.Name + "." + candidates[0].Name + ".");
         }
 
         private static void EvaluateMatchPostfix(object __instance, ref string __result)
@@ -81,8 +81,8 @@ namespace LocalizedContainerSigns
             try
             {
                 var state = _stateField.GetValue(__instance);
-                var getInventory = state == null ? null : _getInventory.Invoke(state, null);
-                if (getInventory == null || !(_inventoryProperty.GetValue(getInventory, null) is Inventory inv)) return;
+                var inventoryHolder = state == null ? null : _getInventory.Invoke(state, null);
+                if (inventoryHolder == null || !(_inventoryProperty.GetValue(inventoryHolder, null) is Inventory inv)) return;
                 string line = FormatLine(inv.NrOfItems(), inv.GetWidth() * inv.GetHeight(), _format.Value);
                 if (line == null) return;
                 // The line goes just before the closing marker so that marker stays last: "<i
